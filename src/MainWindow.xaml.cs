@@ -679,7 +679,7 @@ public partial class MainWindow : Wpf.Window
         if (!handedOff)
             // Preflight can fail before the surface takes the media reference.
             remote?.Release();
-        if (result != OpenResult.Started)
+        if (result != OpenResult.Ready)
         {
             FailSurface("无法打开媒体。");
             return;
