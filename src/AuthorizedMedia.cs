@@ -4,7 +4,7 @@ namespace Player.Windows.Probe;
 /// A direct media link that has been checked and opened. It holds the open response until Release.
 /// </summary>
 internal sealed class AuthorizedMedia {
- static readonly HttpClient Client=new(new HttpClientHandler{UseCookies=false,UseDefaultCredentials=false}){Timeout=TimeSpan.FromSeconds(15)};
+ static readonly HttpClient Client=new(new HttpClientHandler{UseCookies=false,UseDefaultCredentials=false});
  static readonly string[] QueryKeys=["quality","lang","format"];
  HttpResponseMessage? response;
  AuthorizedMedia(Uri address,HttpResponseMessage response){Address=address;this.response=response;}
