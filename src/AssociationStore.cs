@@ -9,6 +9,7 @@ internal sealed class AssociationStore(string root) : IDisposable {
  // One cleanup step at a time in this window.
  readonly SemaphoreSlim gate=new(1,1);
  string Marker=>Path.Combine(root,"unlink.pending");
+ string Account=>Path.Combine(root,"WebView2Account");
  /// <summary>
  /// Raised by Begin, so a surface built before an unlink can see that it belongs to an older
  /// lifecycle.
@@ -21,7 +22,7 @@ internal sealed class AssociationStore(string root) : IDisposable {
  public string CurrentPath(bool publicData=false){
   if(publicData)return Path.Combine(root,"WebView2Public");
   if(Pending)throw new InvalidOperationException("本机账户清理未完成。");
-  return Path.Combine(root,"WebView2Account");
+  return Account;
  }
  public void Begin(){gate.Wait();try{Lifecycle++;Directory.CreateDirectory(root);File.WriteAllText(Marker,DateTimeOffset.UtcNow.ToString("O"));}finally{gate.Release();}}
  /// <summary>
@@ -31,7 +32,7 @@ internal sealed class AssociationStore(string root) : IDisposable {
  public async Task FinishAsync(){
   await gate.WaitAsync();
   try{
-   var account=Path.Combine(root,"WebView2Account");var clock=System.Diagnostics.Stopwatch.StartNew();
+   var account=Account;var clock=System.Diagnostics.Stopwatch.StartNew();
    while(true){
     try{await Task.Run(()=>{if(Directory.Exists(account))Directory.Delete(account,true);});break;}
     // Sharing and lock violations and a folder refilled while it was emptied mean a process still
