@@ -32,9 +32,9 @@ internal sealed class AssociationStore(string root) : IDisposable {
  public async Task FinishAsync(){
   await gate.WaitAsync();
   try{
-   var account=Account;var clock=System.Diagnostics.Stopwatch.StartNew();
+   var clock=System.Diagnostics.Stopwatch.StartNew();
    while(true){
-    try{await Task.Run(()=>{if(Directory.Exists(account))Directory.Delete(account,true);});break;}
+    try{await Task.Run(()=>{if(Directory.Exists(Account))Directory.Delete(Account,true);});break;}
     // Sharing and lock violations and a folder refilled while it was emptied mean a process still
     // holds it.
     catch(IOException error)when((error.HResult&0xFFFF) is 32 or 33 or 145){if(clock.Elapsed>TimeSpan.FromSeconds(15))throw new TimeoutException("浏览器进程仍在使用账户资料。");}
