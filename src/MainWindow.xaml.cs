@@ -719,6 +719,7 @@ public partial class MainWindow : Wpf.Window
         var ended = localPath;
         if (ended is not null && library.Remember)
             Save(state => state.Record(ended, 0));
+        localPath = null;
         // A surface that ended behind another tab is only released; it never autoplays the next
         // file.
         if (!PlayerPage.IsVisible)
@@ -726,7 +727,6 @@ public partial class MainWindow : Wpf.Window
             ReleaseSurface();
             return;
         }
-        localPath = null;
         // Only an explicitly started local path enters this arm. A direct/cloud
         // surface has no local path, and the queue must remain unchanged.
         if (!stopOnEnd && index >= 0 && index + 1 < queue.Count &&
