@@ -1182,7 +1182,7 @@ public partial class MainWindow : Wpf.Window
     {
         if (unlinkBusy) return;
         // An open modal always takes the back step itself, so no page changes underneath it.
-        if (ModalShade.IsVisible) { CloseClear(); return; }
+        if (ModalShade.IsVisible) { CloseModal(); return; }
         // backInProgress keeps a second back input from moving the stack while an async in-surface
         // back is still pending.
         if (backInProgress || trail.Count == 0) return;
@@ -1278,7 +1278,7 @@ public partial class MainWindow : Wpf.Window
         var field = editTarget;
         // The dialog is closed first, which restores the earlier focus. The field then takes focus
         // back before Copy, Cut, Paste or SelectAll runs on it.
-        CloseClear();
+        CloseModal();
         // The action is chosen by the button's Content string, so the labels here must match the
         // dialog's button texts exactly.
         if (field is null || sender is not WpfControls.Button { Content: string action })
@@ -1315,7 +1315,7 @@ public partial class MainWindow : Wpf.Window
         (edit ? CancelEdit : CancelClearButton).Focus();
     }
 
-    private void CloseClear()
+    private void CloseModal()
     {
         unlinkConfirmation = false;
         shadeStart = null;
@@ -1329,7 +1329,7 @@ public partial class MainWindow : Wpf.Window
         focusBeforeDialog = null;
     }
 
-    private void CancelClear(object sender, Wpf.RoutedEventArgs e) => CloseClear();
+    private void CancelModal(object sender, Wpf.RoutedEventArgs e) => CloseModal();
 
     private void ConfirmClear(object sender, Wpf.RoutedEventArgs e)
     {
@@ -1343,7 +1343,7 @@ public partial class MainWindow : Wpf.Window
             ConfirmUnlink();
             return;
         }
-        CloseClear();
+        CloseModal();
         if (Save(state =>
         {
             state.Recent.Clear();
@@ -1362,7 +1362,7 @@ public partial class MainWindow : Wpf.Window
             (e.GetPosition(this) - down).Length < 8)
         {
             e.Handled = true;
-            CloseClear();
+            CloseModal();
         }
         shadeStart = null;
     }
@@ -1915,9 +1915,9 @@ public partial class MainWindow : Wpf.Window
     {
         if (unlinkBusy || !unlinkConfirmation || !ModalShade.IsVisible || detail != "device")
             return;
-        // CloseClear also clears unlinkConfirmation, so all the guards above are checked before
+        // CloseModal also clears unlinkConfirmation, so all the guards above are checked before
         // the dialog is dismissed.
-        unlinkBusy = true; CloseClear(); Shell.IsEnabled = false;
+        unlinkBusy = true; CloseModal(); Shell.IsEnabled = false;
         try
         {
             // Freeze the public generation and revoke every private path before old
