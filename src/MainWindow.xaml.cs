@@ -1055,12 +1055,12 @@ public partial class MainWindow : Wpf.Window
             var localMatches = await Task.Run(() =>
             {
                 var matches = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                void plausible(string path)
+                void AddIfMatching(string path)
                 {
                     if (Path.GetFileName(path).Contains(term, StringComparison.OrdinalIgnoreCase))
                         matches.Add(path);
                 }
-                foreach (var path in known) plausible(path);
+                foreach (var path in known) AddIfMatching(path);
                 // Each authorized directory has its own bounded snapshot. An
                 // unreadable earlier folder is disclosed but must not abort search
                 // across later device-visible locations.
@@ -1071,7 +1071,7 @@ public partial class MainWindow : Wpf.Window
                         // FilesIn returns up to 501 entries, and only the first 500 are searched,
                         // matching the folder view's cap.
                         foreach (var path in FilesIn(dir, token).Take(500))
-                            plausible(path);
+                            AddIfMatching(path);
                     }
                     catch (Exception error) when (error
                         is IOException or UnauthorizedAccessException)
