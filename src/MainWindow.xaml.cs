@@ -850,7 +850,7 @@ public partial class MainWindow : Wpf.Window
         bool? observedAccount = null;
         var result = await playback.OpenCloudAsync(isCurrent =>
         {
-            var surface = new CloudSurface(
+            return activeCloud = new CloudSurface(
                 association,
                 Surface, profile, isCurrent,
                 message =>
@@ -893,7 +893,6 @@ public partial class MainWindow : Wpf.Window
                 },
                 section == "my-private"
             );
-            return activeCloud = surface;
         }, target);
         // Failure is shown only if this surface's section is still on screen. A failure from a
         // surface the user already left is not reported.
